@@ -77,14 +77,14 @@ public static class AppIcons {
         return Icon.FromHandle(bmp.GetHicon());
     }
 
-    static void DrawPlus(Graphics g, Pen p) {
+    internal static void DrawPlus(Graphics g, Pen p) {
         // Both arms are centred on (18, 18) and span 8 units each way.
         g.DrawLine(p, 18, 10, 18, 26);
         g.DrawLine(p, 10, 18, 26, 18);
     }
 
     // tray (open-top shelf) with the item rising (up=True) or falling (False)
-    static void DrawTrayArrow(Graphics g, Pen p, bool up) {
+    internal static void DrawTrayArrow(Graphics g, Pen p, bool up) {
         g.DrawLine(p, 10, 25, 26, 25);   // shelf floor
         g.DrawLine(p, 10, 25, 10, 22);
         g.DrawLine(p, 26, 25, 26, 22);
@@ -101,7 +101,7 @@ public static class AppIcons {
         }
     }
 
-    static void DrawKey(Graphics g, Pen p) {
+    internal static void DrawKey(Graphics g, Pen p) {
         g.DrawEllipse(p, 8.5f, 8.5f, 9f, 9f);        // bow (key head)
         g.DrawLine(p, 15, 15, 26, 15);                // shaft
         g.DrawLine(p, 22, 15, 22, 20);                // teeth
@@ -127,7 +127,7 @@ public static class AppIcons {
         }
     }
 
-    static void DrawGear(Graphics g, Pen p, Color baseColor) {
+    internal static void DrawGear(Graphics g, Pen p, Color baseColor) {
         // 8 teeth, 45 deg apart, offset by 22.5 deg
         for (int i = 0; i < 8; i++) {
             // i = 0 gives π/8 (22.5°), so no tooth sits exactly on an axis.
@@ -163,7 +163,7 @@ public static class AppIcons {
     /// <summary>
     /// r must not exceed half of w or h, or the corner arcs overlap.
     /// </summary>
-    static GraphicsPath RoundedRect(float x, float y, float w, float h, float r) {
+    internal static GraphicsPath RoundedRect(float x, float y, float w, float h, float r) {
         var path = new GraphicsPath();
         float d = r * 2;
         path.AddArc(x, y, d, d, 180, 90);

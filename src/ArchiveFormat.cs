@@ -70,3 +70,5 @@ public sealed class ArchiveFormat
         return name + Extension;
     }
 }
+
+public enum ArchiveFormatKind { SevenZip, Zip, Tar }

@@ -53,3 +53,5 @@ public static class ExtractionLayout
         }
     }
 }
+
+public enum ExtractionMode { Here, Subfolder, SubfolderGlobal, Smart }

@@ -25,7 +25,8 @@ internal static class Program
         if (args.Length == 2 && args[0] == "--apitest")
         {
             // 构造无效 token 验证请求格式是否正确
-            var c = new ApiClient { Token = "invalid-token-selftest" };
+            AppConfig.Load();
+            var c = new ApiClient { Token = "invalid-token-selftest", ApiBase = AppConfig.ApiBase };
             try
             {
                 var md5 = SevenZipKernel.ComputeMd5Async(args[1]).GetAwaiter().GetResult();
