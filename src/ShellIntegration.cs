@@ -108,7 +108,11 @@ public static class ShellIntegration
         return commands.Any(c => c.StartsWith("\"" + executablePath + "\"", StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool IsOwnEntry(string name) => name == EntryName || name.StartsWith(EntryName + ".", StringComparison.Ordinal);
+    /// <summary>
+    /// Registry key names are case-insensitive (Mono even stores them in lower case).
+    /// </summary>
+    private static bool IsOwnEntry(string name) =>
+        name.Equals(EntryName, StringComparison.OrdinalIgnoreCase) || name.StartsWith(EntryName + ".", StringComparison.OrdinalIgnoreCase);
 
     private static void CollectCommands(RegistryKey key, List<string> commands)
     {
@@ -116,7 +120,7 @@ public static class ShellIntegration
         {
             using var child = key.OpenSubKey(name);
             if (child == null) continue;
-            if (name == "command" && child.GetValue("") is string command) commands.Add(command);
+            if (name.Equals("command", StringComparison.OrdinalIgnoreCase) && child.GetValue("") is string command) commands.Add(command);
             else CollectCommands(child, commands);
         }
     }
