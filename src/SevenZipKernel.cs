@@ -130,7 +130,7 @@ public static class SevenZipKernel
             if (code >= 0 && code <= highestGoodExitCode) return;
             // 7-Zip's own text, e.g. "ERROR: Wrong password : a.txt" or "Cannot open encrypted
             // archive. Wrong password?", which is how a missing or wrong password shows.
-            var message = string.Join(Environment.NewLine,
+            var message = string.Join(" ",
                 stderr.Result.Split('\r', '\n').Select(l => l.Trim()).Where(l => l.Length > 0));
             throw new SevenZipException(message.Length > 0 ? message : $"7-Zip 执行失败（退出代码 {code}）",
                 message.IndexOf("Wrong password", StringComparison.OrdinalIgnoreCase) >= 0);
@@ -191,20 +191,7 @@ public static class SevenZipKernel
 
     private static void DeleteFolder(string folder)
     {
-        if (!Directory.Exists(folder)) return;
-        // Extracted read-only files would otherwise stop the delete on Windows (where 7-Zip makes no
-        // links to follow out of the folder).
-        try
-        {
-            if (IsWindows)
-            {
-                foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
-                    File.SetAttributes(file, FileAttributes.Normal);
-            }
-            Directory.Delete(folder, true);
-        }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
+        try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
     private static void TryDelete(string file)

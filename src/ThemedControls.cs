@@ -140,7 +140,7 @@ public sealed class ActionButton : Button
 /// </summary>
 public sealed class UiTextBox : Control
 {
-    private readonly Label _placeholder = new() { AutoSize = false, Cursor = Cursors.IBeam, TextAlign = ContentAlignment.MiddleLeft };
+    private readonly Label _placeholder = new() { AutoSize = false, Cursor = Cursors.IBeam, TextAlign = ContentAlignment.MiddleLeft, Tag = "tertiary" };
 
     public UiTextBox()
     {
@@ -153,8 +153,11 @@ public sealed class UiTextBox : Control
         Inner.TextChanged += (_, _) => { UpdatePlaceholder(); OnTextChanged(EventArgs.Empty); };
         Inner.GotFocus += (_, _) => { UpdatePlaceholder(); Invalidate(); };
         Inner.LostFocus += (_, _) => { UpdatePlaceholder(); Invalidate(); };
-        Controls.Add(_placeholder);
         Controls.Add(Inner);
+        Controls.Add(_placeholder);
+        // The placeholder must stack above the text box whichever native window comes first.
+        Inner.HandleCreated += (_, _) => _placeholder.BringToFront();
+        _placeholder.HandleCreated += (_, _) => _placeholder.BringToFront();
         UpdatePlaceholder();
         ApplyTheme();
     }
@@ -180,7 +183,8 @@ public sealed class UiTextBox : Control
     {
         var top = (Height - Inner.PreferredHeight) / 2;
         Inner.SetBounds(12, top, Math.Max(1, Width - 24), Inner.PreferredHeight);
-        _placeholder.Bounds = Inner.Bounds;
+        // The full height, so the placeholder's line is never clipped (the borderless box is shorter than a line).
+        _placeholder.SetBounds(Inner.Left, 1, Inner.Width, Height - 2);
         base.OnLayout(e);
     }
 

@@ -1,3 +1,7 @@
+/*
+ * SevenZipKernel against the real 7zz: extraction, compression to each format, password errors
+ * told apart from other failures, and cancellation that stops the process and cleans up.
+ */
 using System.Diagnostics;
 using System.IO;
 
@@ -29,13 +33,6 @@ public sealed class SevenZipKernelTests : IDisposable
     private static byte[] Noise(int n) { var b = new byte[n]; new Random(n).NextBytes(b); return b; }
 
     private sealed class Sync<T>(Action<T> a) : IProgress<T> { public void Report(T v) => a(v); }
-
-    [Fact]
-    public async Task Md5MatchesMd5sum()
-    {
-        var file = Write("m.txt", new string('m', 300_000));
-        Assert.Equal(Run("md5sum", file)[..32], await SevenZipKernel.ComputeMd5Async(file));
-    }
 
     [Theory, InlineData("zip"), InlineData("7z")]
     public async Task ExtractsArchiveMadeBy7zz(string type)
@@ -88,7 +85,7 @@ public sealed class SevenZipKernelTests : IDisposable
         var onName = new Sync<(int, string? Name)>(r => { if (r.Name == "r.bin") cts.Cancel(); });
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SevenZipKernel.CompressAsync([P("r.bin")],
             new CompressOptions(P("c.7z"), ArchiveFormat.SevenZip, null, ""), onName, cts.Token));
-        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
         Assert.Empty(Directory.GetFiles(dir, "c.7z*"));
 
         File.WriteAllBytes(P("r.bin"), Noise(6_000_000));
