@@ -41,40 +41,47 @@ public class RoundedPanel : Panel
 }
 
 /// <summary>
-/// A borderless round button showing one glyph; hovering fills the circle, in red when
-/// DangerOnHover is set.
+/// An owner-drawn clickable control showing a glyph, repainted as the pointer enters and leaves.
 /// </summary>
-public sealed class CircleButton : Control
+public abstract class GlyphControl : Control
 {
-    private bool _hover;
-
-    public CircleButton()
+    protected GlyphControl()
     {
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
-        Size = new Size(32, 32);
         Cursor = Cursors.Hand;
     }
 
     public GlyphKind Glyph { get; set; }
-    public bool DangerOnHover { get; set; }
+    protected bool Hover { get; private set; }
 
-    protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-    protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
+    protected override void OnMouseEnter(EventArgs e) { Hover = true; Invalidate(); base.OnMouseEnter(e); }
+    protected override void OnMouseLeave(EventArgs e) { Hover = false; Invalidate(); base.OnMouseLeave(e); }
+}
+
+/// <summary>
+/// A borderless round button showing one glyph; hovering fills the circle, in red when
+/// DangerOnHover is set.
+/// </summary>
+public sealed class CircleButton : GlyphControl
+{
+    public CircleButton() => Size = new Size(32, 32);
+
+    public bool DangerOnHover { get; set; }
 
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? UiTheme.Card);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var danger = _hover && DangerOnHover;
-        if (_hover)
+        var danger = Hover && DangerOnHover;
+        if (Hover)
         {
             using var fill = new SolidBrush(danger ? UiTheme.Danger : UiTheme.ButtonSecondaryHover);
             g.FillEllipse(fill, 0, 0, Width - 1, Height - 1);
         }
         var inset = Width * 0.28f;
         Glyphs.Draw(g, Glyph, new RectangleF(inset, inset, Width - 2 * inset, Height - 2 * inset),
-            danger ? Color.White : _hover ? UiTheme.TextPrimary : UiTheme.TextSecondary, 1.6f);
+            danger ? Color.White : Hover ? UiTheme.TextPrimary : UiTheme.TextSecondary, 1.6f);
     }
 }
 
@@ -215,28 +222,18 @@ public sealed class VerticalFlowPanel : FlowLayoutPanel
 /// <summary>
 /// A sidebar entry: a glyph and its text, drawn on an accent tint while Selected.
 /// </summary>
-public sealed class SettingsNavigationButton : Control
+public sealed class SettingsNavigationButton : GlyphControl
 {
-    private bool _hover, _selected;
+    private bool _selected;
 
-    public SettingsNavigationButton()
-    {
-        SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
-        Cursor = Cursors.Hand;
-    }
-
-    public GlyphKind Glyph { get; set; }
     public bool Selected { get => _selected; set { _selected = value; Invalidate(); } }
-
-    protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-    protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
 
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? UiTheme.SurfaceMuted);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        if (Selected || _hover)
+        if (Selected || Hover)
             UiTheme.FillRound(g, new RectangleF(0, 0, Width - 1, Height - 1), 8, Selected ? UiTheme.AccentSoft : UiTheme.ButtonSecondaryHover);
         var fore = Selected ? UiTheme.Accent : UiTheme.TextPrimary;
         Glyphs.Draw(g, Glyph, new RectangleF(14, (Height - 18) / 2f, 18, 18), fore, 1.6f);
