@@ -33,6 +33,7 @@ public sealed class MainForm : Form
     private string _jobName = "";
     private string? _openPath;
     private Task _shellQueue = Task.CompletedTask;
+    private Task _sessionCheck = Task.CompletedTask;
 
     public MainForm(IReadOnlyList<string> paths, ShellDirectActions action, bool syncShellMenu)
     {
@@ -119,7 +120,7 @@ public sealed class MainForm : Form
         {
             QueueShellMenuUpdate();
         }
-        _ = RefreshSessionAsync();
+        _sessionCheck = RefreshSessionAsync();
         // Posted, so the window has painted before a job or its dialog starts.
         BeginInvoke(new Action(() =>
         {
@@ -327,6 +328,8 @@ public sealed class MainForm : Form
             }
             catch (SevenZipException ex) when (ex.IsPasswordError)
             {
+                // A token renewal started with the window must end before the token is used.
+                await _sessionCheck;
                 if (!lookedUp && !string.IsNullOrEmpty(AppConfig.Token))
                 {
                     lookedUp = true;
