@@ -2,7 +2,8 @@
  * The palette, fonts and shapes every window draws with. Each colour has a light and a dark
  * value and is read through IsDark on every access, so a repaint after SetDark picks up the new
  * theme. SetDark raises ThemeChanged, which open windows use to recolour themselves at once.
- * Glyphs draws the small line icons of buttons and menus on the 36-unit grid of AppIcons.
+ * Glyphs draws the small line icons of buttons and menus on the 36-unit grid of AppIcons, and the
+ * brand's compress icon.
  */
 using System.Drawing.Drawing2D;
 
@@ -100,6 +101,12 @@ public static class Glyphs
     /// </summary>
     public static void Draw(Graphics g, GlyphKind kind, RectangleF bounds, Color color, float strokeWidth)
     {
+        // Compressing has the brand's own icon, recoloured to the glyph colour.
+        if (kind == GlyphKind.Compress)
+        {
+            AppBranding.DrawCompressIcon(g, bounds, color);
+            return;
+        }
         var state = g.Save();
         try
         {
@@ -113,7 +120,6 @@ public static class Glyphs
             {
                 case GlyphKind.Add: AppIcons.DrawPlus(g, pen); break;
                 case GlyphKind.Extract: AppIcons.DrawTrayArrow(g, pen, up: false); break;
-                case GlyphKind.Compress: AppIcons.DrawTrayArrow(g, pen, up: true); break;
                 case GlyphKind.Key: AppIcons.DrawKey(g, pen); break;
                 case GlyphKind.Gear: AppIcons.DrawGear(g, pen, Color.Transparent); break;
                 case GlyphKind.Check: g.DrawLines(pen, [new PointF(10, 18.5f), new PointF(15.5f, 24), new PointF(26, 12.5f)]); break;
