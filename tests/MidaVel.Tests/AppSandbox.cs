@@ -66,16 +66,28 @@ public sealed class AppSandbox : IDisposable
         return path;
     }
 
-    public static string SevenZip(params string[] args)
+    /// <summary>
+    /// Runs a tool to its end with no console input and a UTF-8 locale (7zz encodes names by it).
+    /// </summary>
+    public static (int Code, string Output) Exec(string file, params string[] args)
     {
-        using var process = Process.Start(new ProcessStartInfo("7zz", string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        var info = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\"")))
         {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true
-        })!;
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
+        };
+        info.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
+        using var process = Process.Start(info)!;
         process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEnd();
+        process.StandardError.ReadToEnd();
         process.WaitForExit();
-        Assert.True(process.ExitCode == 0, output);
+        return (process.ExitCode, output);
+    }
+
+    public static string SevenZip(params string[] args)
+    {
+        var (code, output) = Exec("7zz", args);
+        Assert.True(code == 0, output);
         return output;
     }
 
@@ -95,16 +107,7 @@ public sealed class AppSandbox : IDisposable
         return false;
     }
 
-    public static string Xdotool(params string[] args)
-    {
-        using var process = Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\"")))
-        {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-        })!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output.Trim();
-    }
+    public static string Xdotool(params string[] args) => Exec("xdotool", args).Output.Trim();
 
     /// <summary>
     /// The visible form (topLevel) or control with exactly this name, or null. xdotool's own name

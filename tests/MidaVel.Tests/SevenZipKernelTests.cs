@@ -22,14 +22,6 @@ public sealed class SevenZipKernelTests : IDisposable
         return P(name);
     }
 
-    private static string Run(string file, string args)
-    {
-        var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
-        info.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
-        using var p = Process.Start(info)!;
-        return p.StandardOutput.ReadToEnd();
-    }
-
     private static byte[] Noise(int n) { var b = new byte[n]; new Random(n).NextBytes(b); return b; }
 
     private sealed class Sync<T>(Action<T> a) : IProgress<T> { public void Report(T v) => a(v); }
@@ -37,7 +29,7 @@ public sealed class SevenZipKernelTests : IDisposable
     [Theory, InlineData("zip"), InlineData("7z")]
     public async Task ExtractsArchiveMadeBy7zz(string type)
     {
-        Run("7zz", $"a -t{type} {P("x." + type)} {Write("s/文件.txt", "中文")} {Write("s/d/b.txt", "b")[..^6]} -bso0");
+        AppSandbox.SevenZip("a", "-t" + type, P("x." + type), Write("s/文件.txt", "中文"), Write("s/d/b.txt", "b")[..^6], "-bso0");
         await SevenZipKernel.ExtractAsync(P("x." + type), P("out"), null, null, default);
         Assert.Equal("中文", File.ReadAllText(P("out/文件.txt")));
         Assert.Equal("b", File.ReadAllText(P("out/d/b.txt")));
@@ -54,7 +46,7 @@ public sealed class SevenZipKernelTests : IDisposable
         await SevenZipKernel.CompressAsync([Write("s/文件.txt", "中文"), Write("s/d/b.txt", text)[..^6]],
             new CompressOptions(output, format, password, type == "7z" ? "1k" : "", true), null, default);
         Assert.Equal(type == "7z", File.Exists(output + ".003"));
-        if (type == "7z") Assert.Contains("Cannot open encrypted archive", Run("7zz", $"l -p -bse1 {output}.001"));
+        if (type == "7z") Assert.Contains("Cannot open encrypted archive", AppSandbox.Exec("7zz", "l", "-p", "-bse1", output + ".001").Output);
         await SevenZipKernel.ExtractAsync(type == "7z" ? output + ".001" : output, P("out"), password, null, default);
         Assert.Equal("中文", File.ReadAllText(P("out/文件.txt")));
         Assert.Equal(text, File.ReadAllText(P("out/d/b.txt")));
@@ -89,7 +81,7 @@ public sealed class SevenZipKernelTests : IDisposable
         Assert.Empty(Directory.GetFiles(dir, "c.7z*"));
 
         File.WriteAllBytes(P("r.bin"), Noise(6_000_000));
-        Run("7zz", $"a -m0=PPMd {P("p.7z")} {P("r.bin")} -bso0"); // PPMd is slow to decode
+        AppSandbox.SevenZip("a", "-m0=PPMd", P("p.7z"), P("r.bin"), "-bso0"); // PPMd is slow to decode
         using var cts2 = new CancellationTokenSource();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SevenZipKernel.ExtractAsync(
             P("p.7z"), P("out"), null, new Sync<(int, string?)>(_ => cts2.Cancel()), cts2.Token));
