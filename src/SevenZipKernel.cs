@@ -178,14 +178,14 @@ public static class SevenZipKernel
         return "\"" + escaped + "\"";
     }
 
-    // The output, its volumes (name.001, …) and the name.tmp 7-Zip writes while updating an archive.
+    // The output, its volumes (name.001, …) and the .tmp pieces 7-Zip writes (name.tmp, name.001.tmp, …).
     private static List<string> OutputFiles(string output)
     {
         var folder = Path.GetDirectoryName(output)!;
         var name = Path.GetFileName(output);
         if (!Directory.Exists(folder)) return [];
         return Directory.EnumerateFiles(folder, name + "*")
-            .Where(f => Regex.IsMatch(Path.GetFileName(f).Substring(name.Length), @"^(\.\d{3,}|\.tmp)?$"))
+            .Where(f => Regex.IsMatch(Path.GetFileName(f).Substring(name.Length), @"^(\.\d{3,})?(\.tmp)?$"))
             .ToList();
     }
 

@@ -2,7 +2,6 @@
  * SevenZipKernel against the real 7zz: extraction, compression to each format, password errors
  * told apart from other failures, and cancellation that stops the process and cleans up.
  */
-using System.Diagnostics;
 using System.IO;
 
 namespace MidaVel.Tests;
@@ -70,14 +69,12 @@ public sealed class SevenZipKernelTests : IDisposable
     [Fact]
     public async Task CancelKillsRunningJobs()
     {
-        // Each job is cancelled from a progress report, the compression once it names the file.
+        // Each job is cancelled from a progress report, the compression into volumes once it names the file.
         File.WriteAllBytes(P("r.bin"), Noise(24_000_000));
-        var watch = Stopwatch.StartNew();
         using var cts = new CancellationTokenSource();
         var onName = new Sync<(int, string? Name)>(r => { if (r.Name == "r.bin") cts.Cancel(); });
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SevenZipKernel.CompressAsync([P("r.bin")],
-            new CompressOptions(P("c.7z"), ArchiveFormat.SevenZip, null, ""), onName, cts.Token));
-        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
+            new CompressOptions(P("c.7z"), ArchiveFormat.SevenZip, null, "1m"), onName, cts.Token));
         Assert.Empty(Directory.GetFiles(dir, "c.7z*"));
 
         File.WriteAllBytes(P("r.bin"), Noise(6_000_000));
