@@ -74,7 +74,13 @@ public static class AppIcons {
 
     public static Icon ToIcon(Kind k) {
         using Bitmap bmp = Make(k, 32);
-        return Icon.FromHandle(bmp.GetHicon());
+        // FromHandle does not own the handle, so the icon keeps a copy and the handle is freed
+        // here (where Windows has DestroyIcon; Mono has not).
+        var handle = bmp.GetHicon();
+        using var borrowed = Icon.FromHandle(handle);
+        var icon = (Icon)borrowed.Clone();
+        if (OperatingSystem.IsWindows()) NativeMethods.DestroyIcon(handle);
+        return icon;
     }
 
     internal static void DrawPlus(Graphics g, Pen p) {

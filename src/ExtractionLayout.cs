@@ -31,9 +31,9 @@ public static class ExtractionLayout
     {
         if (mode == ExtractionMode.Smart)
         {
-            // Counts at most two files at any depth, skipping reparse points. Exactly one file is
-            // extracted in place, while none or several get a subfolder.
-            var topLevel = Directory.EnumerateFiles(staging, "*", new EnumerationOptions{RecurseSubdirectories=true,AttributesToSkip=FileAttributes.ReparsePoint})
+            // Counts at most two top-level files or folders, skipping reparse points. Exactly one
+            // entry is extracted in place, while none or several get a subfolder.
+            var topLevel = Directory.EnumerateFileSystemEntries(staging, "*", new EnumerationOptions{AttributesToSkip=FileAttributes.ReparsePoint})
                 .Take(2).Count();
             mode = topLevel == 1 ? ExtractionMode.Here : ExtractionMode.Subfolder;
         }

@@ -169,7 +169,9 @@ public sealed class FormatSelector : Control
             var selected = index == _selectedIndex;
             item.BackColor = selected ? UiTheme.AccentSoft : UiTheme.Surface;
             item.ForeColor = selected ? UiTheme.Accent : UiTheme.TextPrimary;
+            var previous = item.Font;
             item.Font = UiTheme.Font(9.5f, selected ? FontStyle.Bold : FontStyle.Regular);
+            previous.Dispose();
         }
         _menu.Show(this, new Point(0, Height + 2));
         _menu.Focus();

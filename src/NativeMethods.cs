@@ -20,6 +20,9 @@ internal static class NativeMethods
     [DllImport("user32.dll")]
     private static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
+    [DllImport("user32.dll")]
+    public static extern bool DestroyIcon(nint hIcon);
+
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
 

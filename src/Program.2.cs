@@ -332,24 +332,24 @@ public sealed class SettingsForm : Form
     public void SetPointsLoading()
     {
         if(IsDisposed)return;
-        _points.ForeColor=UiTheme.TextSecondary;_points.Text="剩余积分 加载中…";_invitePoints.Visible=false;
+        _points.Tag="secondary";_points.ForeColor=UiTheme.TextSecondary;_points.Text="剩余积分 加载中…";_invitePoints.Visible=false;
     }
     public void SetPoints(int points)
     {
         if(IsDisposed)return;
         // The invite button appears only when logged in with fewer than 10 points: 9 shows it, 10
         // hides it.
-        _points.ForeColor=UiTheme.TextSecondary;_points.Text=$"剩余积分 {points}";_invitePoints.Visible=_loggedIn&&points<10;
+        _points.Tag="secondary";_points.ForeColor=UiTheme.TextSecondary;_points.Text=$"剩余积分 {points}";_invitePoints.Visible=_loggedIn&&points<10;
     }
     public void SetPointsError()
     {
         if(IsDisposed)return;
-        _points.ForeColor=UiTheme.Danger;_points.Text="剩余积分 获取失败";_invitePoints.Visible=false;
+        _points.Tag="danger";_points.ForeColor=UiTheme.Danger;_points.Text="剩余积分 获取失败";_invitePoints.Visible=false;
     }
     public void ClearPoints()
     {
         if(IsDisposed)return;
-        _points.ForeColor=UiTheme.TextSecondary;_points.Text="剩余积分 —";_invitePoints.Visible=false;
+        _points.Tag="secondary";_points.ForeColor=UiTheme.TextSecondary;_points.Text="剩余积分 —";_invitePoints.Visible=false;
     }
     /// <summary>
     /// An empty or blank path shows the default source-folder text. The tooltip repeats the full

@@ -219,8 +219,8 @@ public sealed class TaskOverlay : Control
     {
         // Hover is tested against a freshly computed Geometry rather than the stored rectangles.
         var (_, primary, secondary) = Geometry();
-        bool nextPrimary = _openPath != null && primary.Contains(e.Location);
-        bool nextSecondary = _state == TaskState.Running ? secondary.Contains(e.Location) : _openPath == null ? primary.Contains(e.Location) : secondary.Contains(e.Location);
+        bool nextPrimary = _state != TaskState.Running && primary.Contains(e.Location);
+        bool nextSecondary = (_state == TaskState.Running || _openPath != null) && secondary.Contains(e.Location);
         // The cursor and a repaint change only when a hover flag flips, not on every mouse move.
         if (nextPrimary != _primaryHot || nextSecondary != _secondaryHot) { _primaryHot = nextPrimary; _secondaryHot = nextSecondary; Cursor = InButton(e.Location) ? Cursors.Hand : Cursors.Default; Invalidate(); }
         base.OnMouseMove(e);

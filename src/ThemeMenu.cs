@@ -52,9 +52,11 @@ public sealed class ThemeMenu : Form
         ClientSize = new Size(Math.Min(280, width), y + 5);
         // The window region is clipped to a rounded rectangle with radius 12, matching the painted
         // outline.
-        Region = new Region(UiTheme.RoundRect(new RectangleF(0, 0, ClientSize.Width, ClientSize.Height), 12));
+        using (var outline = UiTheme.RoundRect(new RectangleF(0, 0, ClientSize.Width, ClientSize.Height), 12)) Region = new Region(outline);
         // Clicking anywhere outside the menu deactivates it and so closes it.
         Deactivate += (_, _) => Close();
+        // The form owns the font it was given above.
+        Disposed += (_, _) => Font.Dispose();
     }
 
     public static void ShowAt(IWin32Window owner, Point screen, IEnumerable<ThemeMenuItem> items)

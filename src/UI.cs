@@ -543,6 +543,8 @@ public static class LoginDialog
                 _api.ApiBase = AppConfig.ApiBase;
                 // The email is trimmed but the password is sent exactly as typed.
                 var token = await _api.LoginAsync(_email.Text.Trim(), _password.Text);
+                // Cancelled while the request was awaited: the sign-in is not kept.
+                if (DialogResult == DialogResult.Cancel) return;
                 AppConfig.Email = _email.Text.Trim();
                 AppConfig.Token = token;
                 AppConfig.Save();

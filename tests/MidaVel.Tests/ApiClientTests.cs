@@ -70,6 +70,33 @@ public sealed class ApiClientTests(ApiServerFixture server) : IClassFixture<ApiS
         Assert.Equal(0, await client.GetPointAsync());
     }
 
+    [Theory]
+    [InlineData("{\"message\":null,\"errors\":null}")]
+    [InlineData("{\"message\":\" \",\"errors\":{}}")]
+    public async Task AnErrorWithoutTextGetsTheStatusText(string body)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var service = new System.Net.HttpListener();
+        service.Prefixes.Add($"http://127.0.0.1:{port}/");
+        service.Start();
+        var answered = Task.Run(async () =>
+        {
+            var context = await service.GetContextAsync();
+            context.Response.StatusCode = 500;
+            var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        });
+
+        using var client = new ApiClient { ApiBase = $"http://127.0.0.1:{port}", Token = "any" };
+        var ex = await Assert.ThrowsAsync<ApiException>(() => client.GetPointAsync());
+        Assert.Equal("请求失败 (500)", ex.Message);
+        await answered;
+    }
+
     [Fact]
     public async Task BlankInputIsRejectedBeforeAnyRequest()
     {
