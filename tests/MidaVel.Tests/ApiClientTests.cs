@@ -75,10 +75,7 @@ public sealed class ApiClientTests(ApiServerFixture server) : IClassFixture<ApiS
     [InlineData("{\"message\":\" \",\"errors\":{}}")]
     public async Task AnErrorWithoutTextGetsTheStatusText(string body)
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = StubServer.FreePort();
         using var service = new System.Net.HttpListener();
         service.Prefixes.Add($"http://127.0.0.1:{port}/");
         service.Start();

@@ -18,10 +18,7 @@ public class StubServer : IDisposable
 
     public StubServer(params string[] switches)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        BaseUrl = $"http://127.0.0.1:{FreePort()}";
 
         var args = $"\"{FindServerDll()}\" --urls {BaseUrl} {string.Join(" ", switches)}";
         _process = Process.Start(new ProcessStartInfo("dotnet", args)
@@ -52,6 +49,16 @@ public class StubServer : IDisposable
             {
             }
         }
+    }
+
+    // A loopback port that was free a moment ago.
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public async Task<ApiClient> SignInAsync(string email)
