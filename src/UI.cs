@@ -9,7 +9,6 @@
  * default and then overlays whatever valid values the file holds.
  */
 using System.Drawing.Drawing2D;
-using MidaVel;
 
 namespace MidaVel;
 
@@ -189,14 +188,13 @@ public sealed class TextInputDialog : ModalCardForm
         : base(title, new Size(430, 264))
     {
         var prompt = new Label { Text = label, Location = new Point(30, 76), Size = new Size(370, 40), ForeColor = UiTheme.TextSecondary, BackColor = Color.Transparent };
-        var input = new UiTextBox { Location = new Point(30, 122), Width = 370, UseSystemPasswordChar = mask, Text = defaultValue, TabIndex = 1 };
-        _input = input;
+        _input = new UiTextBox { Location = new Point(30, 122), Width = 370, UseSystemPasswordChar = mask, Text = defaultValue, TabIndex = 1 };
         // Both buttons carry a DialogResult, so clicking either one closes the dialog with that
         // result. Their TabIndex values put OK (2) before Cancel (3) when tabbing from the input.
         var cancel = new ActionButton { Text = "取消", Compact = true, DialogResult = DialogResult.Cancel, Location = new Point(214, 196), Size = new Size(76, 32), TabIndex = 3 };
         var ok = new ActionButton { Text = "确定", Primary = true, Compact = true, DialogResult = DialogResult.OK, Location = new Point(300, 196), Size = new Size(76, 32), TabIndex = 2 };
         prompt.Tag = "secondary";
-        Card.Controls.AddRange(new Control[] { prompt, input, cancel, ok });
+        Card.Controls.AddRange(new Control[] { prompt, _input, cancel, ok });
         // The invite button is added only when an action is supplied. It has no DialogResult, so
         // clicking it runs the action and leaves the dialog open.
         if (invitationAction is not null)
@@ -232,7 +230,7 @@ public static class AppConfig
 {
     public static string Email { get; set; } = "";
     public static string? Token { get; set; }
-    public static string ApiBase { get; set; } = "https://api.unzip-service.example";
+    public static string ApiBase { get; set; } = ApiClient.DefaultApiBase;
     public static string OutDir { get; set; } = "";
     public static bool OpenAfterExtract { get; set; } = true;
     public static bool ExitOnEscape { get; set; } = true;
@@ -291,7 +289,7 @@ public static class AppConfig
         ContextMenuAppliedGrouped = true;
         ContextMenuAppliedDirect = false;
         ContextMenuAppliedDirectMask = ShellDirectActions.All;
-        Email = ""; Token = null; ApiBase = "https://api.unzip-service.example"; OutDir = ""; OpenAfterExtract = true; Theme = "light";
+        Email = ""; Token = null; ApiBase = ApiClient.DefaultApiBase; OutDir = ""; OpenAfterExtract = true; Theme = "light";
         WindowWidth = DefaultWindowWidth; WindowHeight = DefaultWindowHeight;
     }
 
@@ -305,7 +303,7 @@ public static class AppConfig
         Token = GetStr(root, "token");
         var api = GetStr(root, "apiBase");
         // A missing, non-string or empty apiBase falls back to the built-in default.
-        ApiBase = string.IsNullOrEmpty(api) ? "https://api.unzip-service.example" : api;
+        ApiBase = string.IsNullOrEmpty(api) ? ApiClient.DefaultApiBase : api;
         OutDir = GetStr(root, "outDir") ?? "";
         if (root.TryGetProperty("openAfterExtract", out var open) && open.ValueKind == System.Text.Json.JsonValueKind.False)
             OpenAfterExtract = false;
@@ -328,7 +326,7 @@ public static class AppConfig
             // A numeric mask is clipped to four bits, so 31 becomes 15 and 6 stays 6. A string
             // array is translated name by name instead.
             if (explicitMask && mask.ValueKind == System.Text.Json.JsonValueKind.Number && mask.TryGetInt32(out var maskValue))
-                ContextMenuDirectMask = (ShellDirectActions)(maskValue & 15);
+                ContextMenuDirectMask = (ShellDirectActions)maskValue & ShellDirectActions.All;
             else if (explicitMask && mask.ValueKind == System.Text.Json.JsonValueKind.Array)
                 ContextMenuDirectMask = ParseDirectMask(mask);
         }
@@ -359,7 +357,7 @@ public static class AppConfig
         if (root.TryGetProperty("contextMenuAppliedDirectMask", out var appliedDirectMask)
             && appliedDirectMask.ValueKind == System.Text.Json.JsonValueKind.Number
             && appliedDirectMask.TryGetInt32(out var appliedDirectMaskValue))
-            ContextMenuAppliedDirectMask = (ShellDirectActions)(appliedDirectMaskValue & 15);
+            ContextMenuAppliedDirectMask = (ShellDirectActions)appliedDirectMaskValue & ShellDirectActions.All;
         // Any theme value other than "dark", including a missing one, becomes "light".
         Theme = GetStr(root, "theme") == "dark" ? "dark" : "light";
         // Zero, negative, non-integer or out-of-range sizes fall back to the default; for example,
@@ -479,8 +477,7 @@ public static class LoginDialog
             var emailLabel = MakeLabel("邮箱", 78);
             // Prefilled from the saved email, which also decides where focus lands when the dialog
             // is shown.
-            var email = new UiTextBox { Location = new Point(30, 100), Width = 370, Text = AppConfig.Email, TabIndex = 1 };
-            _email = email;
+            _email = new UiTextBox { Location = new Point(30, 100), Width = 370, Text = AppConfig.Email, TabIndex = 1 };
             var passwordLabel = MakeLabel("密码", 156);
             _password = new UiTextBox { Location = new Point(30, 178), Width = 370, UseSystemPasswordChar = true, TabIndex = 2 };
             var hint = new Label
