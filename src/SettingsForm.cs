@@ -7,7 +7,6 @@
  * Closing by the user only hides the window, so one instance is reused, and ApplyTheme recolors
  * every control after a theme switch.
  */
-using System;using System.Collections.Generic;using System.Drawing;using System.IO;using System.Linq;using System.Threading;using System.Threading.Tasks;using System.Windows.Forms;
 namespace MidaVel;
 public sealed class SettingsForm : Form
 {
@@ -207,8 +206,8 @@ public sealed class SettingsForm : Form
     /// </summary>
     private Image ShellIcon(string fileName,AppIcons.Kind fallback)
     {
-        var path=System.IO.Path.Combine(AppContext.BaseDirectory,"shell","icons",fileName);
-        try{if(System.IO.File.Exists(path)) using(var icon=new Icon(path,new Size(20,20))){var image=icon.ToBitmap();_shellIconImages.Add(image);return image;}}catch{}
+        var path=Path.Combine(AppContext.BaseDirectory,"shell","icons",fileName);
+        try{if(File.Exists(path)) using(var icon=new Icon(path,new Size(20,20))){var image=icon.ToBitmap();_shellIconImages.Add(image);return image;}}catch{}
         var generated=AppIcons.Make(fallback,20);_shellIconImages.Add(generated);return generated;
     }
     /// <summary>
@@ -364,7 +363,7 @@ public sealed class SettingsForm : Form
     /// </summary>
     public void SetContextMenuOptions(bool enabled,bool grouped)
     {
-        SetContextMenuOptions(enabled,grouped,!grouped,grouped?ShellDirectActions.None:ShellDirectActions.ExtractHere|ShellDirectActions.ExtractSmart|ShellDirectActions.ExtractFolder|ShellDirectActions.Compress);
+        SetContextMenuOptions(enabled,grouped,!grouped,grouped?ShellDirectActions.None:ShellDirectActions.All);
     }
     public void SetContextMenuOptions(bool enabled,bool grouped,bool direct,ShellDirectActions directMask)
     {
