@@ -26,11 +26,11 @@ internal static class Program
         {
             // 构造无效 token 验证请求格式是否正确
             AppConfig.Load();
-            var c = new ApiClient { Token = "invalid-token-selftest", ApiBase = AppConfig.ApiBase };
+            var client = new ApiClient { Token = "invalid-token-selftest", ApiBase = AppConfig.ApiBase };
             try
             {
                 var md5 = SevenZipKernel.ComputeMd5Async(args[1]).GetAwaiter().GetResult();
-                c.QueryPasswordAsync(Path.GetFileName(args[1]), new FileInfo(args[1]).Length, md5)
+                client.QueryPasswordAsync(Path.GetFileName(args[1]), new FileInfo(args[1]).Length, md5)
                     .GetAwaiter().GetResult();
                 Console.WriteLine("QUERY OK");
             }
