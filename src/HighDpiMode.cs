@@ -24,7 +24,7 @@ public static class HighDpiModeExtensions
         {
             try
             {
-                return SetProcessDpiAwarenessContext((nint)(int)mode);
+                return SetProcessDpiAwarenessContext((nint)mode);
             }
             catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
             {
